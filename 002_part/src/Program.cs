@@ -19,10 +19,10 @@ static class Program {
 
     [STAThread]
     static void Main(string[] args) {
+        int parsed;
         for (int i = 0; i < args.Length; i++) {
-            // A bad or missing --port value leaves port at 0, since TryParse writes 0 on failure,
-            // and every URL then targets port 0.
-            if (args[i] == "--port" && i + 1 < args.Length) int.TryParse(args[i + 1], out port);
+            // A bad or missing --port value leaves the default port.
+            if (args[i] == "--port" && i + 1 < args.Length && int.TryParse(args[i + 1], out parsed)) port = parsed;
             if (args[i] == "--exe" && i + 1 < args.Length) exePath = args[i + 1];
         }
         bool created;
@@ -144,8 +144,8 @@ static class Program {
     static void OpenLog() {
         try {
             // With no --exe given, the log path is resolved against the working directory.
-            string dir = Path.GetDirectoryName(exePath) ?? "";
-            string log = Path.Combine(dir, @"data\logs\app.log");
+            string dir = exePath.Length > 0 ? Path.GetDirectoryName(exePath) ?? "" : "";
+            string log = Path.Combine(dir, "data", "logs", "app.log");
             if (File.Exists(log)) Process.Start("notepad.exe", log);
         } catch { }
     }
