@@ -19,6 +19,8 @@ service() { mono build/ServiceStub.exe $1 & service=$!; poll ping $1; }
 # The tray runs in build/, beside the service's data/logs/app.log.
 tray() { local n=$(windows); (cd build && exec mono xy_trayhost.exe "$@") > "$tmp/tray.out" 2>&1 & tray=$!; poll more $n; }
 menu() { local n=$(windows); xdotool mousemove 12 12 click 3; poll more $n; xdotool key $(seq $1 | sed 's/.*/Down/') Return; }
+# ends PID: waits a bounded time for PID to end by itself (else ends it) and gives its exit code.
+ends() { poll eval "! kill -0 $1 2>/dev/null" || kill $1; wait $1; }
 stop() { kill $tray $service 2>/dev/null; wait $tray $service 2>/dev/null; }
 pick() {
     mono build/PickFolder.exe "$@" > "$tmp/pick.out" & picker=$!
@@ -30,14 +32,14 @@ pick() {
 pick "选择一个文件夹"
 check "picker shows the description" poll eval 'xdotool search --onlyvisible --name "" | xargs -n1 xdotool getwindowname | grep -x 选择一个文件夹 > /dev/null'
 xdotool mousemove $((X + 100)) $((Y + 86)) click 1 mousemove $((X + 175)) $((Y + 296)) click 1
-wait $picker; rc=$?
+ends $picker; rc=$?
 check "picker prints the chosen folder, UTF-8, no BOM, no newline" [ "$(od -An -tx1 "$tmp/pick.out")" = "$(printf %s "$HOME" | od -An -tx1)" ]
 check "picker exits 0 on OK" [ $rc = 0 ]
 
 # 2. Folder picker, cancel: Escape prints nothing and exits 0.
 pick
-xdotool mousemove $((X + 150)) $((Y + 150)) click 1 key Escape
-wait $picker; rc=$?
+xdotool key Escape
+ends $picker; rc=$?
 check "picker prints nothing on cancel, exit 0" [ ! -s "$tmp/pick.out" -a $rc = 0 ]
 
 # 3. Tray, open the UI: the browser gets the service's address.
@@ -61,9 +63,8 @@ check "view log opens the service's log" poll said "notepad.exe $PWD/build/data/
 
 # 6. Tray, exit: the service gets /api/shutdown and ends, the tray exits 0.
 menu 4
-wait $tray; rc=$?
-check "exit ends the tray with 0" [ $rc = 0 ]
-check "exit stops the service" poll eval '! kill -0 $service 2>/dev/null'
+check "exit ends the tray with 0" ends $tray
+check "exit stops the service" ends $service
 
 # 7. Tray watchdog, with a bad --port that leaves the default 8899: it stays up while the
 #    service answers and quits within about 15 s once it does not.
@@ -73,7 +74,7 @@ check "a bad --port keeps 8899" poll said "msedge.exe --app=http://127.0.0.1:889
 sleep 10
 check "the tray stays up while the service answers" kill -0 $tray
 kill $service
-check "the tray quits once the service is gone" poll eval '! kill -0 $tray 2>/dev/null'
+check "the tray quits once the service is gone" ends $tray
 stop
 
 echo "$pass passed, $fail failed"
