@@ -3,8 +3,8 @@ EXES = build/PickFolder.exe build/xy_trayhost.exe build/ServiceStub.exe
 
 all: $(EXES)
 
-build/PickFolder.exe: 001_part/src/PickFolder.cs
-build/xy_trayhost.exe: 002_part/src/Program.cs
+build/PickFolder.exe: src/PickFolder.cs
+build/xy_trayhost.exe: src/TrayHost.cs
 build/ServiceStub.exe: stubs/ServiceStub.cs
 
 $(EXES):
