@@ -15,7 +15,6 @@ static class Program {
     static string baseUrl { get { return "http://127.0.0.1:" + port; } }
     static string exePath = "";
     static int fails = 0;
-    static bool stopping = false;
 
     [STAThread]
     static void Main(string[] args) {
@@ -151,7 +150,6 @@ static class Program {
     }
 
     static void StopAll() {
-        stopping = true;
         try {
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(baseUrl + "/api/shutdown");
             req.Method = "POST";
@@ -167,7 +165,6 @@ static class Program {
     }
 
     static void Quit() {
-        stopping = true;
         try { ni.Visible = false; } catch { }
         try { Application.Exit(); } catch { }
         // Environment.Exit ends the process at once, so a pending timer tick cannot run after the
