@@ -28,7 +28,7 @@ static class Program {
         // The mutex name includes the port, so one tray runs per service port; a second launch for
         // the same port exits at once. If creating the mutex throws, the tray carries on as if it
         // were the only one.
-        try { single = new System.Threading.Mutex(true, "Local\\XiaoyaoTray_" + port, out created); }
+        try { single = new Mutex(true, "Local\\XiaoyaoTray_" + port, out created); }
         catch { created = true; }
         if (!created) return;                       // 已经有托盘在跑了
 
@@ -151,7 +151,7 @@ static class Program {
 
     static void StopAll() {
         try {
-            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(baseUrl + "/api/shutdown");
+            WebRequest req = WebRequest.Create(baseUrl + "/api/shutdown");
             req.Method = "POST";
             req.Proxy = null;
             req.ContentLength = 0;
